@@ -1,0 +1,9 @@
+using BepInEx;
+
+namespace LannoTor
+{
+    internal partial class LannoTor : BaseUnityPlugin
+    {
+
+    }
+}

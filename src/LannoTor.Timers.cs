@@ -1,0 +1,8 @@
+using BepInEx;
+
+namespace LannoTor
+{
+    internal partial class LannoTor : BaseUnityPlugin
+    {
+    }
+}
