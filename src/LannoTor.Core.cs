@@ -25,7 +25,7 @@ namespace LannoTor
     internal partial class LannoTor : BaseUnityPlugin
     {
         /// <summary>
-        /// The GUID also names the Harmony instance in Awake, so UnpatchSelf in OnDestroy removes
+        /// The GUID also names the Harmony instance in Awake, so UnpatchAll(PluginGUID) in OnDestroy removes
         /// only the patches registered under it.
         /// </summary>
         public const string PluginGUID = "com.examplemodder.lannotor";
@@ -368,7 +368,7 @@ namespace LannoTor
             DestroyPlantRowPreviewGhosts();
             // Null-conditional because Awake may have stopped before the Harmony instance was
             // created.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGUID);
         }
 
         /// <summary>
