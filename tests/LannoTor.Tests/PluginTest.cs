@@ -38,6 +38,30 @@ namespace LannoTor.Tests
 
         protected static GameObject Prefab(string name) => ObjectDB.instance.GetItemPrefab(name);
 
+        /// <summary>
+        /// An item prefab named name (shared name "$item_name"), kept with the example's prefabs
+        /// and listed in ObjectDB.
+        /// </summary>
+        protected GameObject Item(string name)
+        {
+            GameObject item = new GameObject(name);
+            item.transform.SetParent(Prefabs.transform, false);
+            item.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+            ObjectDB.instance.m_items.Add(item);
+            return item;
+        }
+
+        /// <summary>
+        /// A woken player at position, made the local player.
+        /// </summary>
+        protected static Player LocalPlayer(Vector3 position = default)
+        {
+            GameObject go = new GameObject("Player");
+            go.transform.position = position;
+            Player.m_localPlayer = go.AddComponent<Player>();
+            return Player.m_localPlayer;
+        }
+
         public virtual void Dispose()
         {
             if (PluginObject != null)
