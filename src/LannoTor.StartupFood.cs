@@ -83,6 +83,15 @@ namespace LannoTor
                 DisableSceneLoaderLogos(__instance);
             }
         }
+
+        [HarmonyPatch(typeof(FejdStartup), "Start")]
+        private static class FejdStartup_Start_SkipMenuIntro_Patch
+        {
+            private static void Postfix(FejdStartup __instance)
+            {
+                DisableFirstStartupMenuIntro(__instance);
+            }
+        }
         private static void DisableStartupIntroIfReady()
         {
             if (!SkipStartupSequence.Value)
