@@ -57,7 +57,7 @@ public class InventoryGui : MonoBehaviour
     /// <summary>
     /// Advances the craft timer and crafts once it passes the craft duration.
     /// </summary>
-    private void UpdateRecipe(Player player, float dt)
+    public void UpdateRecipe(Player player, float dt)
     {
         if (m_craftRecipe == null || m_craftTimer < 0f)
         {
@@ -76,7 +76,7 @@ public class InventoryGui : MonoBehaviour
     /// Crafts the recipe once, or m_multiCraftAmount times while multi-crafting, when the player
     /// has the resources for all of them.
     /// </summary>
-    private void DoCrafting(Player player)
+    public void DoCrafting(Player player)
     {
         int amount = m_touchMultiCrafting ? m_multiCraftAmount : 1;
         if (m_craftRecipe == null || !player.HaveRequirements(m_craftRecipe, false, 1, amount))
