@@ -16,14 +16,11 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
 
         public string Name { get; }
-
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -31,10 +28,7 @@ namespace BepInEx
     {
         public BepInDependency(string DependencyGUID)
         {
-            this.DependencyGUID = DependencyGUID;
         }
-
-        public string DependencyGUID { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -94,7 +88,7 @@ namespace BepInEx.Configuration
                 return (ConfigEntry<T>)existing;
             }
 
-            ConfigEntry<T> entry = new ConfigEntry<T>(defaultValue, description);
+            ConfigEntry<T> entry = new ConfigEntry<T>(defaultValue);
             m_entries[(section, key)] = entry;
             return entry;
         }
@@ -102,14 +96,11 @@ namespace BepInEx.Configuration
 
     public class ConfigEntry<T>
     {
-        internal ConfigEntry(T defaultValue, string description)
+        internal ConfigEntry(T defaultValue)
         {
             Value = defaultValue;
-            Description = description;
         }
 
         public T Value { get; set; }
-
-        public string Description { get; }
     }
 }

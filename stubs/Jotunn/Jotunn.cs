@@ -37,13 +37,7 @@ namespace Jotunn.Utils
     {
         public NetworkCompatibilityAttribute(CompatibilityLevel enforce, VersionStrictness strictness)
         {
-            EnforceModOnClients = enforce;
-            EnforceSameVersion = strictness;
         }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-
-        public VersionStrictness EnforceSameVersion { get; }
     }
 }
 
@@ -107,13 +101,10 @@ namespace Jotunn.Entities
         public CustomPiece(GameObject piecePrefab, bool fixReference, PieceConfig pieceConfig)
         {
             PiecePrefab = piecePrefab;
-            FixReference = fixReference;
             PieceConfig = pieceConfig;
         }
 
         public GameObject PiecePrefab { get; }
-
-        public bool FixReference { get; }
 
         public PieceConfig PieceConfig { get; }
     }

@@ -30,7 +30,6 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor;
     }
 
     public class Selectable : MonoBehaviour

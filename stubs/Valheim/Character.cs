@@ -53,8 +53,6 @@ public class Humanoid : Character
     public Inventory m_inventory;
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
-    public ItemDrop.ItemData m_hiddenRightItem;
-    public ItemDrop.ItemData m_hiddenLeftItem;
 
     protected override void Awake()
     {
@@ -80,19 +78,16 @@ public class Humanoid : Character
     /// </summary>
     public void HideHandItems()
     {
-        if (m_rightItem != null)
+        foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem })
         {
-            m_hiddenRightItem = m_rightItem;
-            m_rightItem.m_equipped = false;
-            m_rightItem = null;
+            if (item != null)
+            {
+                item.m_equipped = false;
+            }
         }
 
-        if (m_leftItem != null)
-        {
-            m_hiddenLeftItem = m_leftItem;
-            m_leftItem.m_equipped = false;
-            m_leftItem = null;
-        }
+        m_rightItem = null;
+        m_leftItem = null;
     }
 }
 

@@ -214,7 +214,6 @@ namespace Splatform
 {
     public struct PlatformUserID
     {
-        public string m_userID;
     }
 
     public class PlatformUser

@@ -11,7 +11,6 @@ public class ItemDrop : MonoBehaviour
         {
             public string m_name = "";
             public Sprite[] m_icons = new Sprite[0];
-            public int m_maxStackSize = 1;
             public float m_maxDurability = 100f;
             public float m_food;
             public float m_foodStamina;
