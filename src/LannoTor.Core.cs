@@ -25,8 +25,8 @@ namespace LannoTor
     internal partial class LannoTor : BaseUnityPlugin
     {
         /// <summary>
-        /// The GUID also names the Harmony instance in Awake, so UnpatchAll(PluginGUID) in OnDestroy removes
-        /// only the patches registered under it.
+        /// The GUID also names the Harmony instance in Awake, so UnpatchAll(PluginGUID) in OnDestroy
+        /// removes only the patches registered under it.
         /// </summary>
         public const string PluginGUID = "com.examplemodder.lannotor";
         public const string PluginName = "LannoTor";
