@@ -53,12 +53,12 @@ namespace BepInEx.Logging
     /// </summary>
     public class ManualLogSource
     {
+        private readonly string m_sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            m_sourceName = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void LogInfo(object data) => Log("Info", data);
 
@@ -66,7 +66,7 @@ namespace BepInEx.Logging
 
         private void Log(string level, object data)
         {
-            Console.WriteLine($"[{level,-7}: {SourceName}] {data}");
+            Console.WriteLine($"[{level,-7}: {m_sourceName}] {data}");
         }
     }
 }

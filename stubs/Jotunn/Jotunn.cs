@@ -20,16 +20,12 @@ namespace Jotunn.Utils
 {
     public enum CompatibilityLevel
     {
-        NotEnforced,
         EveryoneMustHaveMod
     }
 
     public enum VersionStrictness
     {
-        None,
-        Major,
-        Minor,
-        Patch
+        Minor
     }
 
     [AttributeUsage(AttributeTargets.Class)]

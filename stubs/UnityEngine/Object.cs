@@ -39,8 +39,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
 
-        public override string ToString() => name;
-
         internal Object CloneShallow() => (Object)MemberwiseClone();
 
         /// <summary>
@@ -105,12 +103,7 @@ namespace UnityEngine
 
         private static T Instantiate<T>(T original, Vector3? position, Quaternion? rotation, Transform parent) where T : Object
         {
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null)
-            {
-                return (T)original.CloneShallow();
-            }
-
+            GameObject source = original as GameObject ?? ((Component)(Object)original).gameObject;
             GameObject clone = GameObject.CloneHierarchy(source, parent);
             clone.name = source.name + (parent == null ? "(Clone)" : "");
             if (position.HasValue)
@@ -138,10 +131,6 @@ namespace UnityEngine
 
         public int layer;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -163,8 +152,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)m_components[0];
-
-        public GameObject gameObject => this;
 
         public bool activeSelf => m_activeSelf;
 
@@ -489,11 +476,7 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = new Vector3(1f, 1f, 1f);
 
-        public Transform parent
-        {
-            get => m_parent;
-            set => SetParent(value, true);
-        }
+        public Transform parent => m_parent;
 
         public Vector3 position
         {
@@ -552,11 +535,6 @@ namespace UnityEngine
 
     public enum PrimitiveType
     {
-        Sphere,
-        Capsule,
-        Cylinder,
-        Cube,
-        Plane,
-        Quad
+        Cylinder
     }
 }

@@ -96,8 +96,7 @@ namespace UnityEngine
     {
         private static readonly string[] Layers =
         {
-            "Default", "TransparentFX", "Ignore Raycast", "ghost", "Water", "UI", "item", "piece",
-            "piece_nonsolid", "static_solid", "Default_small", "terrain", "character"
+            "Default", "ghost", "item", "piece", "piece_nonsolid", "static_solid", "Default_small"
         };
 
         public static int NameToLayer(string layerName) => Array.IndexOf(Layers, layerName);
@@ -120,7 +119,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
         Delete = 127,
         LeftShift = 304
     }

@@ -16,8 +16,7 @@ namespace UnityEngine.UI
     {
         public enum Type
         {
-            Simple,
-            Sliced
+            Simple
         }
 
         public Sprite sprite;
@@ -51,7 +50,6 @@ namespace TMPro
 
     public enum TextAlignmentOptions
     {
-        Left,
         Center
     }
 
@@ -72,14 +70,12 @@ namespace TMPro
     {
         public enum ContentType
         {
-            Standard,
             IntegerNumber
         }
 
         public enum LineType
         {
-            SingleLine,
-            MultiLineNewline
+            SingleLine
         }
 
         /// <summary>

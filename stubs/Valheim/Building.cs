@@ -143,9 +143,7 @@ public class EffectArea : MonoBehaviour
     {
         None = 0,
         Heat = 1,
-        Fire = 2,
-        PlayerBase = 4,
-        Burning = 8
+        PlayerBase = 4
     }
 
     public Type m_type;
@@ -247,7 +245,6 @@ public class Container : MonoBehaviour
     public enum PrivacySetting
     {
         Private,
-        Group,
         Public
     }
 

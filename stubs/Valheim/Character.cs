@@ -96,7 +96,6 @@ public class Player : Humanoid
     public enum RequirementMode
     {
         CanBuild,
-        IsKnown,
         CanAlmostBuild
     }
 

@@ -183,7 +183,7 @@ public class Windmill : MonoBehaviour
     public float GetPowerOutput() => Mathf.Clamp01(m_windIntensity);
 }
 
-public class Beehive : MonoBehaviour, Interactable, Hoverable
+public class Beehive : MonoBehaviour, Interactable
 {
     public ZNetView m_nview;
     public string m_name = "$piece_beehive";
@@ -215,8 +215,6 @@ public class Beehive : MonoBehaviour, Interactable, Hoverable
     }
 
     public string GetHoverText() => Localization.instance.Localize($"{m_name} ( {GetHoneyLevel()} / {m_maxHoney} )");
-
-    public string GetHoverName() => Localization.instance.Localize(m_name);
 }
 
 public class Pickable : MonoBehaviour, Interactable, Hoverable
@@ -264,14 +262,12 @@ public class Pickable : MonoBehaviour, Interactable, Hoverable
     private string GetItemName() => m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
 }
 
-public class Plant : MonoBehaviour, Hoverable
+public class Plant : MonoBehaviour
 {
     public enum Status
     {
         Healthy,
-        NoSun,
-        NotEnoughSpace,
-        WrongBiome
+        NoSun
     }
 
     public ZNetView m_nview;
@@ -297,17 +293,14 @@ public class Plant : MonoBehaviour, Hoverable
     public double TimeSincePlanted() => (ZNet.instance.GetTime() - new DateTime(m_nview.GetZDO().GetLong("plantTime"))).TotalSeconds;
 
     public string GetHoverText() => Localization.instance.Localize(m_name + (m_status == Status.Healthy ? "" : " ( " + m_status + " )"));
-
-    public string GetHoverName() => Localization.instance.Localize(m_name);
 }
 
-public class Fermenter : MonoBehaviour, Hoverable
+public class Fermenter : MonoBehaviour
 {
     private enum Status
     {
         Empty,
         Fermenting,
-        Exposed,
         Ready
     }
 
@@ -336,11 +329,9 @@ public class Fermenter : MonoBehaviour, Hoverable
     }
 
     public string GetHoverText() => Localization.instance.Localize($"{m_name} ( {GetStatus()} )");
-
-    public string GetHoverName() => Localization.instance.Localize(m_name);
 }
 
-public class CookingStation : MonoBehaviour, Hoverable
+public class CookingStation : MonoBehaviour
 {
     public class ItemConversion
     {
@@ -352,8 +343,7 @@ public class CookingStation : MonoBehaviour, Hoverable
     public enum Status
     {
         NotDone,
-        Done,
-        Burnt
+        Done
     }
 
     public ZNetView m_nview;
@@ -384,11 +374,9 @@ public class CookingStation : MonoBehaviour, Hoverable
     }
 
     public string GetHoverText() => Localization.instance.Localize(m_name);
-
-    public string GetHoverName() => Localization.instance.Localize(m_name);
 }
 
-public class Tameable : MonoBehaviour, Hoverable
+public class Tameable : MonoBehaviour
 {
     public string m_name = "Creature";
     public float m_tamingTime = 1800f;
@@ -400,6 +388,4 @@ public class Tameable : MonoBehaviour, Hoverable
     }
 
     public string GetHoverText() => Localization.instance.Localize(m_name);
-
-    public string GetHoverName() => Localization.instance.Localize(m_name);
 }
