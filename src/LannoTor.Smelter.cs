@@ -238,8 +238,8 @@ namespace LannoTor
                     return true;
                 }
 
-                // A fixed output of 0.5 replaces the wind-based value, and vanilla is skipped.
-                __result = 0.5f;
+                // Full output replaces the wind-based value, and vanilla is skipped.
+                __result = 1f;
                 return false;
             }
         }

@@ -171,12 +171,12 @@ namespace LannoTor.Tests
         public void WindmillIgnoresWind()
         {
             var mill = new GameObject("mill").AddComponent<Windmill>();
-            Assert.Equal(0.5f, mill.GetPowerOutput());
-            Windmill.m_windIntensity = 1f;
-            Assert.Equal(0.5f, mill.GetPowerOutput());
+            Assert.Equal(1f, mill.GetPowerOutput());
+            Windmill.m_windIntensity = 0.95f;
+            Assert.Equal(1f, mill.GetPowerOutput());
 
             Setting<bool>("Smelters", "WindmillIgnoreWind").Value = false;
-            Assert.Equal(1f, mill.GetPowerOutput());
+            Assert.Equal(0.95f, mill.GetPowerOutput());
         }
 
         public override void Dispose()
