@@ -68,6 +68,9 @@ namespace LannoTor
 
                 if (!__instance.InCraftTab())
                 {
+                    // A quantity chosen or crafted in the craft tab is not carried into the
+                    // other tabs, which craft one at a time.
+                    ___m_touchMultiCrafting = false;
                     return;
                 }
 

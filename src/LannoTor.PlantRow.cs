@@ -277,8 +277,10 @@ namespace LannoTor
                 // The ghost's local right axis, so the row runs across the facing direction.
                 Vector3 forward = placementGhost.transform.rotation * Vector3.right;
                 // Includes the centre plant. Example: an affordable count of 3 shows ghosts 0 and
-                // 1 (left 1, right 1) and hides the outer two.
+                // 1 (left 1, right 1) and hides the outer two. As in the placement loop, a bad
+                // spot uses up no plant, so the next ghost is shown in its place.
                 int affordableCount = GetAffordablePlantRowCount(__instance, piece);
+                int plannedCount = 0;
 
                 int[] offsets = new int[] { -1, 1, -2, 2 };
 
@@ -291,8 +293,8 @@ namespace LannoTor
                     }
 
                     // The vanilla ghost already shows the center plant.
-                    if (i + 2 > affordableCount)
-                    {  // i + 2 because the center plant is already counted: i=0 is the second plant
+                    if (plannedCount + 2 > affordableCount)
+                    {  // plannedCount + 2 because the center plant is already counted
                         previewGhost.SetActive(false);
                         continue;
                     }
@@ -328,6 +330,11 @@ namespace LannoTor
                     if (!HasPlantRowGrowSpace(previewPosition, plant))
                     {
                         invalidPlacement = true;
+                    }
+
+                    if (!invalidPlacement)
+                    {
+                        plannedCount++;
                     }
 
                     Piece previewPiece = previewGhost.GetComponent<Piece>();

@@ -62,6 +62,9 @@ namespace LannoTor.Tests
             _gui.m_inCraftTab = false;
             _gui.UpdateRecipe(_player, 0f);
             Assert.False(root.activeSelf);
+            _gui.OnCraftPressed();
+            _gui.UpdateRecipe(_player, 2f);
+            Assert.Equal(4, _player.GetInventory().CountItems("$item_arrow"));
         }
 
         [Fact]

@@ -141,7 +141,8 @@ namespace LannoTor.Tests
             Assert.All(ghosts.SelectMany(g => g.GetComponentsInChildren<Transform>(true)), t => Assert.Equal(LayerMask.NameToLayer("ghost"), t.gameObject.layer));
 
             Seeds(3);
-            Assert.Equal("-1 1", Active());
+            Assert.Equal("-2 -1 1", Active());
+            Assert.Equal("-2,0 0,0 1,0", Place());
 
             Setting<bool>("PlantRow", "ShowPreview").Value = false;
             Assert.Equal("", Active());
