@@ -467,7 +467,7 @@ namespace LannoTor
                 }
 
                 Piece.Requirement[] requirements = __0;
-                int dropPrefabIndex = __1;
+                int qualityLevel = __1;
                 int quality = __2;
                 int amount = __3;
                 List<ContainerPullRequest> containerPulls = new List<ContainerPullRequest>();
@@ -479,7 +479,7 @@ namespace LannoTor
                         continue;
                     }
 
-                    int required = requirement.GetAmount(dropPrefabIndex) * amount;
+                    int required = requirement.GetAmount(qualityLevel) * amount;
                     if (required <= 0)
                     {
                         continue;

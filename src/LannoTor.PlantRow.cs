@@ -275,7 +275,7 @@ namespace LannoTor
                 // grow radius of 0.8 gives 1.6.
                 float spacing = Mathf.Max(PlantRowSpacing.Value, plant.m_growRadius * 2f);
                 // The ghost's local right axis, so the row runs across the facing direction.
-                Vector3 forward = placementGhost.transform.rotation * Vector3.right;
+                Vector3 rowDirection = placementGhost.transform.rotation * Vector3.right;
                 // Includes the centre plant. Example: an affordable count of 3 shows ghosts 0 and
                 // 1 (left 1, right 1) and hides the outer two. As in the placement loop, a bad
                 // spot uses up no plant, so the next ghost is shown in its place.
@@ -292,14 +292,14 @@ namespace LannoTor
                         continue;
                     }
 
-                    // The vanilla ghost already shows the center plant.
+                    // The vanilla ghost already shows the center plant, so it is counted as well.
                     if (plannedCount + 2 > affordableCount)
-                    {  // plannedCount + 2 because the center plant is already counted
+                    {
                         previewGhost.SetActive(false);
                         continue;
                     }
 
-                    Vector3 previewPosition = placementGhost.transform.position + forward * spacing * offsets[i];
+                    Vector3 previewPosition = placementGhost.transform.position + rowDirection * spacing * offsets[i];
 
                     if (ZoneSystem.instance != null)
                     {
@@ -436,7 +436,7 @@ namespace LannoTor
                     }
 
                     float spacing = Mathf.Max(PlantRowSpacing.Value, plant.m_growRadius * 2f);
-                    Vector3 forward = _plantRowPlacedRotation * Vector3.right;
+                    Vector3 rowDirection = _plantRowPlacedRotation * Vector3.right;
                     int[] offsets = new int[] { -1, 1, -2, 2 };
                     // With the player's no-cost flag set, requirements are neither checked nor
                     // consumed for the extra plants.
@@ -446,7 +446,7 @@ namespace LannoTor
 
                     foreach (int offset in offsets)
                     {
-                        Vector3 position = _plantRowPlacedPosition + (forward * spacing * offset);
+                        Vector3 position = _plantRowPlacedPosition + (rowDirection * spacing * offset);
 
                         if (ZoneSystem.instance != null)
                         {
