@@ -159,7 +159,7 @@ namespace LannoTor
                 float currentFuel = Traverse.Create(__instance).Method("GetFuel").GetValue<float>();
                 // Partly used fuel counts as a whole unit. Example: m_maxFuel 20 with 7.4 fuel
                 // left gives 20 − 8 = 12 more.
-                int remainingFuelSlots = (int)(__instance.m_maxFuel - Mathf.CeilToInt(currentFuel));
+                int remainingFuelSlots = __instance.m_maxFuel - Mathf.CeilToInt(currentFuel);
 
                 if (remainingFuelSlots <= 0)
                 {
@@ -336,7 +336,6 @@ namespace LannoTor
 
             foreach (EffectArea effectArea in effectAreas)
             {
-                // Only modify player-base effect areas.
                 if (effectArea == null)
                 {
                     continue;
@@ -439,8 +438,8 @@ namespace LannoTor
                     continue;
                 }
 
-                string prefabName = conversion.m_from.m_itemData.m_shared.m_name;
-                ItemDrop.ItemData item = inventory.GetItem(prefabName, -1, false);
+                string itemName = conversion.m_from.m_itemData.m_shared.m_name;
+                ItemDrop.ItemData item = inventory.GetItem(itemName, -1, false);
                 if (item != null)
                 {
                     return item;
