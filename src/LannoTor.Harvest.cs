@@ -259,8 +259,7 @@ namespace LannoTor
                             continue;
                         }
 
-                        bool success = target.Interact(__instance, false, alt);
-                        if (success)
+                        if (target.Interact(__instance, false, alt))
                         {
                             count++;
                         }
@@ -300,8 +299,7 @@ namespace LannoTor
 
                         processed.Add(target);
 
-                        bool success = target.Interact(__instance, false, alt);
-                        if (success)
+                        if (target.Interact(__instance, false, alt))
                         {
                             count++;
                         }

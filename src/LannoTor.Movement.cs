@@ -106,14 +106,14 @@ namespace LannoTor
             {
                 switch (wnt.m_materialType)
                 {
-                    case global::WearNTear.MaterialType.Wood:
-                    case global::WearNTear.MaterialType.HardWood:
+                    case WearNTear.MaterialType.Wood:
+                    case WearNTear.MaterialType.HardWood:
                         return WoodFloorSpeedMultiplier.Value;
 
-                    case global::WearNTear.MaterialType.Stone:
-                    case global::WearNTear.MaterialType.Marble:
-                    case global::WearNTear.MaterialType.Ashstone:
-                    case global::WearNTear.MaterialType.Ancient:
+                    case WearNTear.MaterialType.Stone:
+                    case WearNTear.MaterialType.Marble:
+                    case WearNTear.MaterialType.Ashstone:
+                    case WearNTear.MaterialType.Ancient:
                         return StoneFloorSpeedMultiplier.Value;
                 }
 

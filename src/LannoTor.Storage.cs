@@ -22,7 +22,7 @@ namespace LannoTor
         {
             private static void Postfix(InventoryGui __instance)
             {
-                // Acts only while an item is being dragged.
+                // Acts only on the frame the delete key is pressed, and only on a dragged item.
                 if (!Input.GetKeyDown(DeleteKey.Value))
                 {
                     return;
