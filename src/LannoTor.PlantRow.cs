@@ -292,7 +292,7 @@ namespace LannoTor
                         continue;
                     }
 
-                    // The vanilla ghost already shows the center plant, so it is counted as well.
+                    // plannedCount + 2 counts this ghost and the center plant, which the vanilla ghost shows.
                     if (plannedCount + 2 > affordableCount)
                     {
                         previewGhost.SetActive(false);
